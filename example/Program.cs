@@ -54,13 +54,19 @@ public static class Program
             vertices = new[] { new Vector3(-1, -1.5f, 0), new Vector3(1, -1.5f, 0), new Vector3(1, 1.5f, 0), new Vector3(-1, 1.5f, 0) }
         };
         mesh.RecalculateBounds();
-        var jukebox = new GameObject("Jukebox_CD");
-        jukebox.AddComponent<MeshRenderer>().sharedMaterials =
-            new[] { new Material { name = "CD", mainTexture = Blank("T_JeffBooth_Image", 256) } };
-        var cd = jukebox.AddComponent<MeshFilter>();
-        cd.sharedMesh = mesh;
+        var cd = Place("Jukebox_CD", mesh, new Material { name = "CD", mainTexture = Blank("T_JeffBooth_Image", 256) });
         SceneManager.LoadScene("Casino");
         return cd;
+    }
+
+    /// <summary>A game object showing the mesh with the materials; returns its mesh filter.</summary>
+    public static MeshFilter Place(string name, Mesh mesh, params Material[] materials)
+    {
+        var go = new GameObject(name);
+        go.AddComponent<MeshRenderer>().sharedMaterials = materials;
+        var filter = go.AddComponent<MeshFilter>();
+        filter.sharedMesh = mesh;
+        return filter;
     }
 
     /// <summary>A grey placeholder for the game's art.</summary>

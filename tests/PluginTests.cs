@@ -37,22 +37,13 @@ public class PluginTests
         // A second scene: a runtime copy of the atlas material, another filter on the CD's mesh,
         // and a poster whose unlisted texture T_Poster sits on a property other than _MainTex.
         Instance = new Material { name = "Paintings (Instance)", mainTexture = Placeholder };
-        Cd2 = Object(Cd.sharedMesh, Cd.GetComponent<MeshRenderer>().sharedMaterials);
+        Cd2 = Program.Place("Jukebox_CD2", Cd.sharedMesh, Cd.GetComponent<MeshRenderer>().sharedMaterials);
         PosterMat = new Material { mainTexture = Program.Blank("T_Base", 4) };
         PosterMat.SetTexture("_EmissionMap", PosterTex = Program.Blank("T_Poster", 4));
         PosterMesh = new Mesh { vertices = new[] { new Vector3(0, 0, 0), new Vector3(4, 1, 0) } };
         PosterMesh.RecalculateBounds();
-        Poster = Object(PosterMesh, new[] { PosterMat });
+        Poster = Program.Place("Poster", PosterMesh, PosterMat);
         SceneManager.LoadScene("Extra");
-    }
-
-    private static MeshFilter Object(Mesh mesh, Material[] materials)
-    {
-        var go = new GameObject("Object");
-        go.AddComponent<MeshRenderer>().sharedMaterials = materials;
-        var filter = go.AddComponent<MeshFilter>();
-        filter.sharedMesh = mesh;
-        return filter;
     }
 
     /// <summary>Writes a PNG two rows high with one column for each colour.</summary>
@@ -77,9 +68,8 @@ public class PluginTests
         MonoBehaviour.RunFrame(Key.F5);
     }
 
-    /// <summary>A pixel of what the material shows, at x and at y from the top, in a 2048 atlas.</summary>
-    private static Color Shown(Material mat, int x, int y) =>
-        ((Texture2D)mat.mainTexture).GetPixels()[(2047 - y) * 2048 + x];
+    /// <summary>A pixel of a 2048 atlas, at x and at y from the top.</summary>
+    private static Color Pixel(Texture atlas, int x, int y) => ((Texture2D)atlas).GetPixels()[(2047 - y) * 2048 + x];
 
     [Fact]
     public void LoadBindsTheSettingsKeepingTheUsersEditAndMakesTheFolders()
@@ -94,15 +84,13 @@ public class PluginTests
     [Fact]
     public void SceneLoadPutsTheImageIntoItsSlotOfTheEnlargedAtlas()
     {
-        var atlas = (Texture2D)Loaded;
         var grey = ((Texture2D)Placeholder).GetPixels()[0];
-        Assert.Equal(2048, atlas.width);
+        Assert.Equal(2048, Loaded.width);
         // casino_01 is at 12, 9, 300 by 270 of 1024: 24..623 across, 18..557 down at scale 2.
-        var pixels = atlas.GetPixels();
-        Assert.Equal(Red, pixels[(2047 - 18) * 2048 + 24]);
-        Assert.Equal(Red, pixels[(2047 - 557) * 2048 + 623]);
-        Assert.Equal(grey, pixels[(2047 - 17) * 2048 + 24]);
-        Assert.Equal(grey, pixels[(2047 - 557) * 2048 + 624]);
+        Assert.Equal(Red, Pixel(Loaded, 24, 18));
+        Assert.Equal(Red, Pixel(Loaded, 623, 557));
+        Assert.Equal(grey, Pixel(Loaded, 24, 17));
+        Assert.Equal(grey, Pixel(Loaded, 624, 557));
     }
 
     [Fact]
@@ -130,7 +118,7 @@ public class PluginTests
             ("Texturas/T_Poster.png", new[] { Blue }));
         var patched = Paintings.mainTexture;
         Assert.Same(patched, Instance.mainTexture);
-        Assert.Equal(Red, Shown(Instance, 24, 18));
+        Assert.Equal(Red, Pixel(Instance.mainTexture, 24, 18));
 
         // Another key, and no keyboard at all, change nothing.
         Clear();
@@ -154,12 +142,12 @@ public class PluginTests
         // A 4:1 image with green edges in casino_01's slot of 600 by 540.
         var wide = new[] { Green, Green, Red, Red, Red, Red, Green, Green };
         Reload(("Cuadros/casino_01.png", wide));
-        Assert.Equal(Red, Shown(Paintings, 24, 300));
+        Assert.Equal(Red, Pixel(Paintings.mainTexture, 24, 300));
         try
         {
             Plugin.CropToFill.Value = false;
             MonoBehaviour.RunFrame(Key.F5);
-            Assert.Equal(Green, Shown(Paintings, 24, 300));
+            Assert.Equal(Green, Pixel(Paintings.mainTexture, 24, 300));
         }
         finally { Plugin.CropToFill.Value = true; }
     }
@@ -175,6 +163,6 @@ public class PluginTests
         MonoBehaviour.RunFrame(Key.F5);
         System.Console.SetOut(console);
         Assert.Contains("No se pudo leer " + Path.Combine(Plugins, "Cuadros", "casino_01.png"), log.ToString());
-        Assert.Equal(Blue, Shown(Paintings, 24, 18));
+        Assert.Equal(Blue, Pixel(Paintings.mainTexture, 24, 18));
     }
 }
