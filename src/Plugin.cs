@@ -38,7 +38,7 @@ public class Plugin : BaseUnityPlugin
     /// Keyed by material and property, holding the texture that was there before the swap so a
     /// reload can put it back.
     /// </summary>
-    private readonly Dictionary<(Material, string), Texture> _swapped = new();
+    private readonly Dictionary<(Material Material, string Property), Texture> _swapped = new();
     /// <summary>
     /// Maps each reshaped filter to its previous mesh so a reload can restore it.
     /// </summary>
@@ -101,8 +101,8 @@ public class Plugin : BaseUnityPlugin
                 if (tex != null) Destroy(tex);
             _patched.Clear();
             foreach (var entry in _swapped)
-                if (entry.Key.Item1 != null)
-                    entry.Key.Item1.SetTexture(entry.Key.Item2, entry.Value);
+                if (entry.Key.Material != null)
+                    entry.Key.Material.SetTexture(entry.Key.Property, entry.Value);
             _swapped.Clear();
             foreach (var tex in _swaps.Values)
                 if (tex != null) Destroy(tex);
@@ -155,7 +155,7 @@ public class Plugin : BaseUnityPlugin
         // listed objects without an image keep their shape.
         foreach (var entry in _swapped)
             if (entry.Value != null && targets.Contains(entry.Value.name))
-                materials.Add(entry.Key.Item1);
+                materials.Add(entry.Key.Material);
         if (materials.Count == 0) return;
 
         int changed = 0;
